@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-public static class PosImport
+public static partial class PosImport
 {
     /// <summary>Един запис от една таблица; колоните се достъпват по ИМЕ (имената са НЕЗАВИСИМИ от индекса).</summary>
     public sealed class TableRow

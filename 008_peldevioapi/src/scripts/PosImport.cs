@@ -10,7 +10,7 @@ using System.Web.Script.Serialization;
 /// <summary>
 ///   PosImport.exe - чете базата данни на Tremol POS от архив (.bak) и я записва като JSON.
 /// </summary>
-public static class PosImport
+public static partial class PosImport
 {
     // Временната база, в която се възстановява архивът при четене през SQL Server.
     private const string ImportDb = "MarketImport_Tremol";

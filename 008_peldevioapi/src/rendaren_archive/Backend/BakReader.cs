@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using static PosImport;
 
 /// <summary>
 /// Чете .bak архива на SQL Server директно от файла, без SQL Server - реконструира
