@@ -11,7 +11,7 @@ public static class MarketScan
     private const int VerticalResolution = 6148;   // dpi
     private const int HorizontalExtent = 6151;     // pixels
     private const int VerticalExtent = 6152;       // pixels
-    private const int PixelDataType = 4104;        // 0 = colour, 2 = grayscale
+    private const int PixelDataType = 4103;        // 3 = colour, 2 = grayscale
     private const int PagesToScan = 3096;          // scanner device
     private const int DocumentHandlingSelect = 3088;   // Feeder bit 1, Flatbed bit 2
     private const int DocumentHandlingStatus = 3087;   // bit 1 = feeder has paper
@@ -65,7 +65,7 @@ public static class MarketScan
             try
             {
                 dynamic device = info.Connect();
-                int capabilities = (int)ItemProperty(device.Items[1], DocumentHandlingCapabilities, 2);
+                int capabilities = (int)DeviceProperty(device, DocumentHandlingCapabilities, 2);
                 bool feeder = (capabilities & 1) != 0;
                 bool flatbed = (capabilities & 2) != 0;
                 source = feeder && flatbed ? "feeder+flatbed" : feeder ? "feeder" : "flatbed";
@@ -90,7 +90,7 @@ public static class MarketScan
         dynamic device = Connect(deviceId);
         dynamic item = device.Items[1];
 
-        int capabilities = (int)ItemProperty(item, DocumentHandlingCapabilities, 2);
+        int capabilities = (int)DeviceProperty(device, DocumentHandlingCapabilities, 2);
         bool hasFeeder = (capabilities & 1) != 0;
         bool useFeeder = source == "feeder" || (source == "auto" && hasFeeder && PaperInFeeder(device));
         if (useFeeder && !hasFeeder)
@@ -102,7 +102,7 @@ public static class MarketScan
         SetProperty(item, VerticalResolution, dpi);
         SetProperty(item, HorizontalExtent, (int)(8.27 * dpi));  // width A4 portrait
         SetProperty(item, VerticalExtent, (int)(11.69 * dpi));   // height A4 portrait
-        SetProperty(item, PixelDataType, colour ? 0 : 2);
+        SetProperty(item, PixelDataType, colour ? 3 : 2);
         if (hasFeeder)
         {
             SetProperty(device, DocumentHandlingSelect, useFeeder ? 1 : 2);
