@@ -71,10 +71,10 @@ public static class Ctrl36Setup
                 if (rest.Length < 1)
                     return Error("USAGE", "private-copy <file> [expectedSha256]", 64);
                 {
-                    string size;
+                    string problem;
                     string copy = VersionFolders.PrivateCopy(rest[0],
-                        rest.Length > 1 ? rest[1] : null, out size);
-                    if (copy == null) return Error("REFUSED", size, 3);
+                        rest.Length > 1 ? rest[1] : null, out problem);
+                    if (copy == null) return Error("REFUSED", problem, 3);
                     Console.WriteLine("COPIED\t" + copy);
                     VersionFolders.RemovePrivateCopy(copy);
                     return 0;

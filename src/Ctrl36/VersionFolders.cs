@@ -21,7 +21,7 @@ public static class VersionFolders {
     /// and permission changes, delete, and writing data, appending, attributes and
     /// deleting children.</summary>
     private const int WriteRights = 0x500D0156;
-    private static readonly SecurityIdentifier System_ = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+    private static readonly SecurityIdentifier LocalSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
     private static readonly SecurityIdentifier Administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
     private static readonly SecurityIdentifier LocalService = new SecurityIdentifier(WellKnownSidType.LocalServiceSid, null);
     private static readonly SecurityIdentifier Users = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
@@ -96,7 +96,7 @@ public static class VersionFolders {
         Directory.CreateDirectory(dir);   // the ACL must be in place before the first file is there
         try {
             using (WindowsIdentity who = WindowsIdentity.GetCurrent())
-                if (who.User != null && who.User.Equals(System_)) ApplySeal(dir);
+                if (who.User != null && who.User.Equals(LocalSystem)) ApplySeal(dir);
             string copy = Path.Combine(dir, Path.GetFileName(source));
             File.Copy(source, copy);
             string expected = expectedSha256 ?? Sha256(source);
@@ -135,10 +135,10 @@ public static class VersionFolders {
         try { acl = Directory.GetAccessControl(dir, AccessControlSections.Access | AccessControlSections.Owner); }
         catch (Exception ex) { return "the permissions of " + dir + " cannot be read: " + ex.Message; }
         SecurityIdentifier owner = acl.GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
-        if (owner == null || (!owner.Equals(System_) && !owner.Equals(Administrators))) return dir + " belongs to " + (owner == null ? "nobody" : owner.Value) + ", not to SYSTEM or the administrators";
+        if (owner == null || (!owner.Equals(LocalSystem) && !owner.Equals(Administrators))) return dir + " belongs to " + (owner == null ? "nobody" : owner.Value) + ", not to SYSTEM or the administrators";
         foreach (FileSystemAccessRule rule in acl.GetAccessRules(true, true, typeof(SecurityIdentifier))) {
             SecurityIdentifier sid = rule.IdentityReference as SecurityIdentifier;
-            if (rule.AccessControlType != AccessControlType.Deny && sid != null && !sid.Equals(System_) && !sid.Equals(Administrators) && (rule.FileSystemRights & (FileSystemRights)WriteRights) != 0)
+            if (rule.AccessControlType != AccessControlType.Deny && sid != null && !sid.Equals(LocalSystem) && !sid.Equals(Administrators) && (rule.FileSystemRights & (FileSystemRights)WriteRights) != 0)
                 return sid.Value + " may change " + dir;
         }
         return null;
@@ -148,10 +148,10 @@ public static class VersionFolders {
     /// and the administrators, read and execute for the service (LOCAL_SERVICE) and the users.</summary>
     public static void ApplySeal(string dir) {
         DirectorySecurity seal = new DirectorySecurity();
-        seal.SetOwner(System_);
+        seal.SetOwner(LocalSystem);
         seal.SetAccessRuleProtection(true, false);
         InheritanceFlags open = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
-        seal.AddAccessRule(new FileSystemAccessRule(System_, FileSystemRights.FullControl, open, PropagationFlags.None, AccessControlType.Allow));
+        seal.AddAccessRule(new FileSystemAccessRule(LocalSystem, FileSystemRights.FullControl, open, PropagationFlags.None, AccessControlType.Allow));
         seal.AddAccessRule(new FileSystemAccessRule(Administrators, FileSystemRights.FullControl, open, PropagationFlags.None, AccessControlType.Allow));
         seal.AddAccessRule(new FileSystemAccessRule(LocalService, FileSystemRights.ReadAndExecute, open, PropagationFlags.None, AccessControlType.Allow));
         seal.AddAccessRule(new FileSystemAccessRule(Users, FileSystemRights.ReadAndExecute, open, PropagationFlags.None, AccessControlType.Allow));

@@ -54,7 +54,7 @@ public static class MarketScan
         dynamic manager = New("WIA.DeviceManager");
         dynamic deviceInfos = manager.DeviceInfos;
         dynamic info;
-        int index = 0;
+        int count = 0;
         for (int i = 1; (int)deviceInfos.Count >= i; i++)
         {
             info = deviceInfos[i];
@@ -75,9 +75,9 @@ public static class MarketScan
                 // Capability flags are optional; keep the flatbed default.
             }
             Console.WriteLine(id + "\t" + name + "\t" + source);
-            index++;
+            count++;
         }
-        if (index == 0)
+        if (count == 0)
         {
             Console.WriteLine("NONE\tНяма намерен скенер\t-");
         }
