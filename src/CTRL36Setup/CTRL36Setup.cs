@@ -93,7 +93,7 @@ public static class Ctrl36Setup
                 {
                     List<string> verifyKeys = new List<string>(VersionSeal.Keys());
                     if (rest.Length > 2)
-                        verifyKeys.Add(System.IO.File.ReadAllText(rest[2], Encoding.ASCII).Trim());
+                        verifyKeys.Add(File.ReadAllText(rest[2], Encoding.ASCII).Trim());
                     string refused = VersionSeal.Verify(rest[0], rest[1], verifyKeys.ToArray());
                     Console.WriteLine(refused == null
                         ? "VERIFIED\t" + rest[1] : "ERROR\tVERIFY\t" + refused);
@@ -199,7 +199,7 @@ public static class Ctrl36Setup
         return 0;
     }
 
-    private static int Step(List<string> lines, string name, System.Func<int> step)
+    private static int Step(List<string> lines, string name, Func<int> step)
     {
         int result;
         try { result = step(); }

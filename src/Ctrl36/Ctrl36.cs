@@ -40,7 +40,7 @@ public class Ctrl36: ServiceBase {
                 ServiceBase.Run(new Ctrl36(ServiceNames.ServiceNameIn(args)));
                 return 0;
             case "--seed":
-                return Seed(rest.Length > 0 ? rest[0] : System.IO.Path.Combine(Here(), "seed"));
+                return Seed(rest.Length > 0 ? rest[0] : Path.Combine(Here(), "seed"));
             case "--after-switch":
                 return Hand("CTRL36Setup.exe", new[] {"--after-switch"}, false);
             case "--purge":
@@ -50,7 +50,7 @@ public class Ctrl36: ServiceBase {
             case "--notify-uninstall":
                 return Hand("CTRL36Setup.exe", new[] {"--notify-uninstall"}, false);
             case "--register-tasks":
-                return Hand("CTRL36Setup.exe", new[] {"register-after-switch-task", System.IO.Path.Combine(Here(), "CTRL36.exe")}, false);
+                return Hand("CTRL36Setup.exe", new[] {"register-after-switch-task", Path.Combine(Here(), "CTRL36.exe")}, false);
             case "--unregister":
                 int task = Hand("CTRL36Setup.exe", new[] {"unregister-after-switch-task"}, false);
                 int devices = Hand("CTRL36Setup.exe", new[] {"devices", "unregister-task"}, false);
@@ -66,7 +66,7 @@ public class Ctrl36: ServiceBase {
 
     // The folder this copy runs from.
     static string Here() {
-        return Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+        return Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
     }
 
     // The version to start: current, else previous. Each candidate must be a whole, sealed version folder.

@@ -53,11 +53,10 @@ public static class MarketScan
     {
         dynamic manager = New("WIA.DeviceManager");
         dynamic deviceInfos = manager.DeviceInfos;
-        dynamic info;
         int count = 0;
         for (int i = 1; (int)deviceInfos.Count >= i; i++)
         {
-            info = deviceInfos[i];
+            dynamic info = deviceInfos[i];
             if ((int)info.Type != 1) continue; // WiaDeviceTypeScanner
             string id = info.DeviceID;
             string name = PropertyOrDefault(info.Properties, "Name", id);
@@ -139,10 +138,9 @@ public static class MarketScan
     {
         dynamic manager = New("WIA.DeviceManager");
         dynamic deviceInfos = manager.DeviceInfos;
-        dynamic info;
         for (int i = 1; (int)deviceInfos.Count >= i; i++)
         {
-            info = deviceInfos[i];
+            dynamic info = deviceInfos[i];
             if ((int)info.Type != 1) continue; // WiaDeviceTypeScanner
             if (deviceId != null && !string.Equals((string)info.DeviceID, deviceId, StringComparison.OrdinalIgnoreCase)) continue;
             return info.Connect();

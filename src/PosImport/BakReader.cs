@@ -19,8 +19,8 @@ public sealed class BakReader : IDisposable
     const long AuSysRowsetColumns2005 = 4L << 16;
     const long AuSysHobtColumns2005 = 13L << 16;
     const long AuSysRsCols = 3L << 16;
-    const long AuSysSchObjs = ((long)1 << 48) + (34L << 16);
-    const long AuSysColPars = ((long)1 << 48) + (41L << 16);
+    const long AuSysSchObjs = (1L << 48) + (34L << 16);
+    const long AuSysColPars = (1L << 48) + (41L << 16);
 
     readonly FileStream file;
     readonly Dictionary<long, long> pageAt = new Dictionary<long, long>();
@@ -61,7 +61,7 @@ public sealed class BakReader : IDisposable
             objId = BitConverter.ToInt32(b, o + 32),
             idx = BitConverter.ToInt16(b, o + 36);
         return idx >= 1 && idx < 32767 && objId >= 0 && slots >= 0 && slots <= 4048
-            && offsets >= 96 && offsets <= 8192 && free >= 0 && free <= 8096;
+            && offsets >= 96 && offsets <= PageSize && free >= 0 && free <= 8096;
     }
 
     // Сканира целия файл за страниците (страниците само се регистрират тук - редовете се четат по-късно,
@@ -75,7 +75,7 @@ public sealed class BakReader : IDisposable
         while (bufAt + PageSize <= len)
         {
             file.Position = bufAt;
-            int got = ReadFully(buf, (int)Math.Min((long)buf.Length, len - bufAt));
+            int got = ReadFully(buf, (int)Math.Min(buf.Length, len - bufAt));
             int o = 0;
             while (o + PageSize <= got)
             {
@@ -335,14 +335,12 @@ public sealed class BakReader : IDisposable
         for (int i = 0; i < cols.Count; i++) colOrdinal[cols[i].Name] = i;
 
         foreach (long unit in units)
-            using (IEnumerator<Record> it = Records(unit).GetEnumerator())
-                while (it.MoveNext())
-                {
-                    Record rec = it.Current;
-                    object[] values = new object[cols.Count];
-                    for (int i = 0; i < cols.Count; i++) values[i] = Value(rec, cols[i]);
-                    yield return new TableRow(colOrdinal, values);
-                }
+            foreach (Record rec in Records(unit))
+            {
+                object[] values = new object[cols.Count];
+                for (int i = 0; i < cols.Count; i++) values[i] = Value(rec, cols[i]);
+                yield return new TableRow(colOrdinal, values);
+            }
     }
 
     // Разположението на колоните в реда: при по-стария формат (версия под 655) е в sysrowsetcolumns
