@@ -113,8 +113,8 @@ public static class MarketDevices
                         HardwareIds = Texts(o, "HardwareID"),
                         CompatibleIds = Texts(o, "CompatibleID"),
                     };
-                    if (!Ours(d)) continue;
                     d.ComPort = PortName(d);
+                    if (!Ours(d)) continue;
                     result.Add(d);
                 }
             }
